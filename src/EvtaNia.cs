@@ -61,7 +61,7 @@ namespace EvtaNia
         {
             try
             {
-                ServiceController service = new ServiceController(serviceName);
+                using ServiceController service = new ServiceController(serviceName);
                 return service.Status.ToString();
             }
             catch (InvalidOperationException ex)
@@ -85,12 +85,13 @@ namespace EvtaNia
             {
                 // Enumerating Win32_Product queries every MSI-installed product, so each call can
                 // take a noticeable time; it runs three times per pass.
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Product");
-                using (ManagementObjectCollection.ManagementObjectEnumerator enumerator = searcher.Get().GetEnumerator())
+                using ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Product");
+                using ManagementObjectCollection products = searcher.Get();
+                using (ManagementObjectCollection.ManagementObjectEnumerator enumerator = products.GetEnumerator())
                 {
                     while (enumerator.MoveNext())
                     {
-                        ManagementObject software = (ManagementObject)enumerator.Current;
+                        using ManagementObject software = (ManagementObject)enumerator.Current;
                         // A substring match, case-insensitive, and the first product enumerated
                         // wins; "Helpdesk" matches any product whose name contains it. A product
                         // with no Name would throw here and come back as the error string.

@@ -5,7 +5,7 @@ using System.IO;
 
 namespace System.ServiceProcess
 {
-    public class ServiceController
+    public class ServiceController : IDisposable
     {
         private readonly string folder;
 
@@ -24,6 +24,11 @@ namespace System.ServiceProcess
                 }
                 return File.Exists(Path.Combine(folder, "lock")) ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;
             }
+        }
+
+        // Holds no handle to release: each Status reads the folder afresh
+        public void Dispose()
+        {
         }
     }
 }
