@@ -64,18 +64,16 @@ namespace EvtaNia
                 using ServiceController service = new ServiceController(serviceName);
                 return service.Status.ToString();
             }
-            catch (InvalidOperationException ex)
+            catch (InvalidOperationException)
             {
                 // Status throws InvalidOperationException when no service has this name. The
                 // message text is returned as the status, so the payload gets that text rather
                 // than "Not Available".
-                InvalidOperationException serviceNotFoundException = ex;
                 return $"Service '{serviceName}' not found.";
             }
             catch (Exception ex)
             {
-                Exception generalException = ex;
-                return $"An error occurred: {generalException.Message}";
+                return $"An error occurred: {ex.Message}";
             }
         }
 
@@ -104,8 +102,7 @@ namespace EvtaNia
             }
             catch (Exception ex)
             {
-                Exception generalException = ex;
-                return $"An error occurred while retrieving version: {generalException.Message}";
+                return $"An error occurred while retrieving version: {ex.Message}";
             }
             return "Software not found.";
         }
@@ -140,8 +137,7 @@ namespace EvtaNia
             }
             catch (Exception ex)
             {
-                Exception generalException = ex;
-                return $"An error occurred while retrieving version: {generalException.Message}";
+                return $"An error occurred while retrieving version: {ex.Message}";
             }
             // Only the 64-bit view of HKLM is searched when the process is 64-bit; entries under
             // WOW6432Node are not visited here.
@@ -245,8 +241,7 @@ namespace EvtaNia
                 }
                 catch (Exception ex)
                 {
-                    Exception generalException = ex;
-                    EventLog.WriteEntry($"Exception occurred while sending data: {generalException.Message}", EventLogEntryType.Error);
+                    EventLog.WriteEntry($"Exception occurred while sending data: {ex.Message}", EventLogEntryType.Error);
                 }
 
                 // Delay before the next data collection and send
@@ -290,8 +285,7 @@ namespace EvtaNia
             }
             catch (Exception ex)
             {
-                Exception generalException = ex;
-                EventLog.WriteEntry($"Exception occurred while attempting to gather SYMENIAToolkit Module: {generalException.Message}", EventLogEntryType.Error);
+                EventLog.WriteEntry($"Exception occurred while attempting to gather SYMENIAToolkit Module: {ex.Message}", EventLogEntryType.Error);
             }
         }
 
@@ -326,8 +320,7 @@ namespace EvtaNia
             }
             catch (Exception ex)
             {
-                Exception generalException = ex;
-                EventLog.WriteEntry($"Exception in OnStop: {generalException.Message}", EventLogEntryType.Error);
+                EventLog.WriteEntry($"Exception in OnStop: {ex.Message}", EventLogEntryType.Error);
             }
         }
     }
@@ -344,9 +337,8 @@ namespace EvtaNia
                 ServiceControllerStatus status = service.Status;
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                Exception exception = ex;
                 return false;
             }
         }
