@@ -112,18 +112,18 @@ namespace EvtaNia
             try
             {
                 string uninstallKey = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(uninstallKey)!)
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(uninstallKey))
                 {
                     if (key != null)
                     {
                         foreach (string subkeyName in key.GetSubKeyNames())
                         {
-                            using (RegistryKey subkey = key.OpenSubKey(subkeyName)!)
+                            using (RegistryKey subkey = key.OpenSubKey(subkeyName))
                             {
                                 // A missing DisplayName defaults to "", so uninstall entries
                                 // without one are skipped. The first matching subkey wins, in the
                                 // order GetSubKeyNames returns them.
-                                if (subkey!.GetValue("DisplayName", "").ToString().Contains(applicationName, StringComparison.OrdinalIgnoreCase))
+                                if (subkey.GetValue("DisplayName", "").ToString().Contains(applicationName, StringComparison.OrdinalIgnoreCase))
                                 {
                                     string version = subkey.GetValue("DisplayVersion", "").ToString();
                                     // A match with no DisplayVersion still stops the search, so a
